@@ -133,8 +133,8 @@ namespace Alranix.REPO.Bowser
             RouteSfx();
 
             var settingsVol = 1f;
-            if (PrivaLorPlugin.Settings != null)
-                settingsVol = PrivaLorPlugin.Settings.SfxVolume.Value;
+            if (AlranixBowserPlugin.Settings != null)
+                settingsVol = AlranixBowserPlugin.Settings.SfxVolume.Value;
 
             _sfx.PlayOneShot(clip, Mathf.Clamp01(settingsVol * volumeScale));
         }
@@ -167,7 +167,7 @@ namespace Alranix.REPO.Bowser
             StopFade();
             RouteAction();
 
-            var settingsVol = PrivaLorPlugin.Settings != null ? PrivaLorPlugin.Settings.SfxVolume.Value : 0.85f;
+            var settingsVol = AlranixBowserPlugin.Settings != null ? AlranixBowserPlugin.Settings.SfxVolume.Value : 0.85f;
             _action.Stop();
             _action.clip = clip;
             _action.volume = Mathf.Clamp01(settingsVol * volumeScale);
@@ -197,7 +197,7 @@ namespace Alranix.REPO.Bowser
 
             RouteLoop();
 
-            var settingsVol = PrivaLorPlugin.Settings != null ? PrivaLorPlugin.Settings.SfxVolume.Value : 0.85f;
+            var settingsVol = AlranixBowserPlugin.Settings != null ? AlranixBowserPlugin.Settings.SfxVolume.Value : 0.85f;
             _loop.pitch = pitch;
             _loop.volume = Mathf.Clamp01(settingsVol * volumeScale);
             if (_loop.clip != clip)
@@ -301,7 +301,7 @@ namespace Alranix.REPO.Bowser
             if (source == null)
                 return;
 
-            source.volume = PrivaLorPlugin.Settings != null ? PrivaLorPlugin.Settings.MusicVolume.Value : 0.25f;
+            source.volume = AlranixBowserPlugin.Settings != null ? AlranixBowserPlugin.Settings.MusicVolume.Value : 0.25f;
 
             if (_musicRouted || AudioManager.instance == null || AudioManager.instance.MusicMasterGroup == null)
                 return;

@@ -133,7 +133,7 @@ internal sealed class BowserRuntime : MonoBehaviour
             return;
         }
 
-        if (!PrivaLorPlugin.IsBowserLevel(RunManager.instance ? RunManager.instance.levelCurrent : null))
+        if (!AlranixBowserPlugin.IsBowserLevel(RunManager.instance ? RunManager.instance.levelCurrent : null))
         {
             Deactivate();
             return;
@@ -184,7 +184,7 @@ internal sealed class BowserRuntime : MonoBehaviour
         if (!_readyShown)
         {
             _readyShown = true;
-            _dropTimer = PrivaLorPlugin.Settings != null ? PrivaLorPlugin.Settings.GraceSeconds.Value : 10f;
+            _dropTimer = AlranixBowserPlugin.Settings != null ? AlranixBowserPlugin.Settings.GraceSeconds.Value : 10f;
             SemiFunc.UIFocusText("SOMETHING BIG IS COMING...", new Color(1f, 0.5f, 0.15f), Color.white, 4f);
         }
 
@@ -239,7 +239,7 @@ internal sealed class BowserRuntime : MonoBehaviour
     // the procedural module pass swapped for the fixed arena.
     public IEnumerator GenerateBowserLevel(LevelGenerator generator)
     {
-        PrivaLorPlugin.EnsurePhotonHooked();
+        AlranixBowserPlugin.EnsurePhotonHooked();
         yield return new WaitForSeconds(0.2f);
 
         // With no other clients to report in, single player marks everyone ready itself.
@@ -510,7 +510,7 @@ internal sealed class BowserRuntime : MonoBehaviour
 
         // At 0.08 s this is about 12.5 state updates per second. Single player skips broadcasting.
         _broadcastTimer = 0.08f;
-        PrivaLorPlugin.RaiseBossState(_boss.GetState());
+        AlranixBowserPlugin.RaiseBossState(_boss.GetState());
     }
 
     internal void ReceiveBossState(object[] data)
@@ -593,7 +593,7 @@ internal sealed class BowserRuntime : MonoBehaviour
                     BowserAudio.PlayFirst(0.9f, "bowser_hurt");
                     ShakeAll(at);
 
-                    int needed = PrivaLorPlugin.Settings != null ? PrivaLorPlugin.Settings.ThrowsToWin.Value : 3;
+                    int needed = AlranixBowserPlugin.Settings != null ? AlranixBowserPlugin.Settings.ThrowsToWin.Value : 3;
                     SemiFunc.UIFocusText("BOWSER GOES DOWN! " + count + " / " + needed, new Color(1f, 0.75f, 0.3f), Color.white, 4f);
                 }
 
@@ -759,7 +759,7 @@ internal sealed class BowserRuntime : MonoBehaviour
         {
             List<PlayerAvatar> players = PlayablePlayers();
             int damage = missile.Bomb ? 15 : 18;
-            float scale = PrivaLorPlugin.Settings != null ? PrivaLorPlugin.Settings.DamageScale.Value : 1f;
+            float scale = AlranixBowserPlugin.Settings != null ? AlranixBowserPlugin.Settings.DamageScale.Value : 1f;
             // Example: DamageScale 0.5 gives 8 for a bomb and 9 for a fireball. Any scale still
             // deals at least 1.
             damage = Mathf.Max(1, Mathf.RoundToInt(damage * scale));
@@ -1040,7 +1040,7 @@ internal sealed class BowserRuntime : MonoBehaviour
         // The host applies the action itself and then broadcasts it, because ReceiveBossAction
         // ignores it on the host.
         HandleBossAction(8, payload);
-        PrivaLorPlugin.RaiseBossAction(payload);
+        AlranixBowserPlugin.RaiseBossAction(payload);
     }
 
     private void SpawnStar(Vector3 position)
@@ -1189,7 +1189,7 @@ internal sealed class BowserRuntime : MonoBehaviour
                 int reward = Random.Range(55, 71);
                 object[] payload = { (byte)9, position.x, position.y, position.z, (float)reward };
                 HandleBossAction(9, payload);
-                PrivaLorPlugin.RaiseBossAction(payload);
+                AlranixBowserPlugin.RaiseBossAction(payload);
                 break;
             }
         }
@@ -1215,7 +1215,7 @@ internal sealed class BowserRuntime : MonoBehaviour
         if (SemiFunc.IsMasterClientOrSingleplayer())
         {
             _won = true;
-            _exitTimer = Mathf.Max(2f, PrivaLorPlugin.Settings.ExitDelaySeconds.Value);
+            _exitTimer = Mathf.Max(2f, AlranixBowserPlugin.Settings.ExitDelaySeconds.Value);
             AwardVictory(reward);
         }
     }
@@ -1262,7 +1262,7 @@ internal sealed class BowserRuntime : MonoBehaviour
         _exitTimer = 999f;
         Time.timeScale = 1f;
         // Re-checks the level so no change is requested once the run has already moved on.
-        if (RunManager.instance != null && PrivaLorPlugin.IsBowserLevel(RunManager.instance.levelCurrent))
+        if (RunManager.instance != null && AlranixBowserPlugin.IsBowserLevel(RunManager.instance.levelCurrent))
         {
             RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.LevelWin);
         }
