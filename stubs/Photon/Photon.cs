@@ -168,9 +168,10 @@ namespace Photon.Pun
         /// <summary>Joins the room on 127.0.0.1:port; returns once the master has welcomed it.</summary>
         public static void JoinLocalRoom(int port)
         {
-            var tcp = new TcpClient();
+            TcpClient tcp;
             for (int attempt = 0; ; attempt++)
             {
+                tcp = new TcpClient();
                 try
                 {
                     tcp.Connect(IPAddress.Loopback, port);
@@ -178,6 +179,7 @@ namespace Photon.Pun
                 }
                 catch (SocketException) when (attempt < 100)
                 {
+                    tcp.Dispose();
                     Thread.Sleep(100);
                 }
             }
