@@ -58,9 +58,12 @@ public class FightTests
     public void TailCanBeGrabbedOnlyInAWindowOfGrabWindowSeconds()
     {
         Game.StartRun(1, false, ("ForceBowserLevel", true), ("GraceSeconds", 1f), ("GrabWindowSeconds", 4f), ("DamageScale", 0.1f));
-        Game.Until(Game.OnStage);
-        Game.Seconds(0.5f);
-        Assert.False(GrabFromBeside(Tail()));
+        Game.Until(() => Game.Shown("BOWSER |"), 60f);
+        Game.Seconds(4.5f);
+        Transform tail = Tail();
+        Assert.True(Vector3.Distance(Game.Find("Tail4").position + Vector3.up * 0.35f, tail.position) < 0.1f);
+        Assert.False(GrabFromBeside(tail));
+        Assert.True(Vector3.Distance(tail.position, PlayerController.instance.transform.position + Vector3.up * 1.5f) < PhysGrabber.Range);
 
         Game.Until(Glowing, 60f);
         float opened = Time.time;

@@ -130,7 +130,7 @@ namespace BepInEx.Configuration
         public string Description { get; }
         public abstract object BoxedValue { get; set; }
 
-        internal string Serialize() => BoxedValue is bool b ? (b ? "true" : "false") : Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
+        internal static string Format(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         internal void Parse(string text)
         {
@@ -233,8 +233,8 @@ namespace BepInEx.Configuration
                     {
                         writer.WriteLine($"## {entry.Description}");
                         writer.WriteLine($"# Setting type: {entry.DefaultValue.GetType().Name}");
-                        writer.WriteLine($"# Default value: {Convert.ToString(entry.DefaultValue, CultureInfo.InvariantCulture)}");
-                        writer.WriteLine($"{entry.Definition.Key} = {entry.Serialize()}");
+                        writer.WriteLine($"# Default value: {ConfigEntryBase.Format(entry.DefaultValue)}");
+                        writer.WriteLine($"{entry.Definition.Key} = {ConfigEntryBase.Format(entry.BoxedValue)}");
                         writer.WriteLine();
                     }
                 }

@@ -382,7 +382,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => GameObjectOwner.GetComponentsInChildren<T>(includeInactive);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [NonCopied] internal readonly List<Transform> Children = new List<Transform>();
         [NonCopied] private Transform _parent;
@@ -400,7 +400,6 @@ namespace UnityEngine
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
-        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
 
         public Vector3 position
         {
@@ -430,10 +429,6 @@ namespace UnityEngine
             Vector3 unrotated = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(unrotated.x / localScale.x, unrotated.y / localScale.y, unrotated.z / localScale.z);
         }
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -630,7 +625,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>Async work that a coroutine can wait on.</summary>
@@ -650,7 +644,6 @@ namespace UnityEngine
         /// <summary>Runs one frame of FrameSeconds of game time.</summary>
         public static void Step()
         {
-            Time.frameCount++;
             Time.deltaTime = FrameSeconds * Time.timeScale;
             Time.time += Time.deltaTime;
 

@@ -52,13 +52,6 @@ namespace UnityEngine
             return a + (b - a) * t;
         }
 
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
-        {
-            Vector3 d = target - current;
-            float m = d.magnitude;
-            return m <= maxDelta || m == 0f ? target : current + d / m * maxDelta;
-        }
-
         /// <summary>Unsigned angle in degrees between two directions.</summary>
         public static float Angle(Vector3 from, Vector3 to)
         {
@@ -92,23 +85,6 @@ namespace UnityEngine
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                // Inverse of Euler: rotation about Z, then X, then Y.
-                Vector3 f = this * Vector3.forward;
-                Vector3 u = this * Vector3.up;
-                float pitch = (float)Math.Asin(Mathf.Clamp(-f.y, -1f, 1f));
-                float yaw = Mathf.Atan2(f.x, f.z);
-                Quaternion noRoll = Euler(pitch * Mathf.Rad2Deg, yaw * Mathf.Rad2Deg, 0f);
-                Vector3 u0 = noRoll * Vector3.up;
-                Vector3 r0 = noRoll * Vector3.right;
-                float roll = Mathf.Atan2(-Vector3.Dot(u, r0), Vector3.Dot(u, u0));
-                return new Vector3(Mathf.Repeat(pitch * Mathf.Rad2Deg, 360f), Mathf.Repeat(yaw * Mathf.Rad2Deg, 360f), Mathf.Repeat(roll * Mathf.Rad2Deg, 360f));
-            }
-        }
 
         public static Quaternion AngleAxis(float degrees, Vector3 axis)
         {

@@ -116,11 +116,10 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite { texture = texture };
         }
     }
 
@@ -163,7 +162,6 @@ namespace UnityEngine
 
         public bool HasProperty(string property) => shader != null && shader.Properties.Contains(property);
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetColor(string property, Color value) => _values[property] = value;
         public Color GetColor(string property) => _values.TryGetValue(property, out object v) ? (Color)v : new Color(0f, 0f, 0f, 0f);
         public void SetFloat(string property, float value) => _values[property] = value;
