@@ -24,7 +24,6 @@ namespace ExitGames.Client.Photon
     {
         public byte Code { get; internal set; }
         public object CustomData { get; internal set; }
-        public int Sender { get; internal set; }
     }
 
     public struct SendOptions
@@ -53,7 +52,6 @@ namespace Photon.Realtime
     public sealed class Player
     {
         public int ActorNumber { get; internal set; }
-        public bool IsMasterClient => ActorNumber == 1;
     }
 
     public sealed class LoadBalancingClient
@@ -76,7 +74,6 @@ namespace Photon.Pun
 
     public struct PhotonMessageInfo
     {
-        public Player Sender;
     }
 
     public sealed class PhotonView : MonoBehaviour
@@ -105,11 +102,11 @@ namespace Photon.Pun
 
             if (local)
             {
-                Invoke(methodName, parameters, PhotonNetwork.LocalActor);
+                Invoke(methodName, parameters);
             }
         }
 
-        internal void Invoke(string methodName, object[] parameters, int sender)
+        internal void Invoke(string methodName, object[] parameters)
         {
             foreach (MonoBehaviour behaviour in GetComponents())
             {
@@ -122,7 +119,7 @@ namespace Photon.Pun
                         continue;
                     }
 
-                    object[] args = withInfo ? parameters.Concat(new object[] { new PhotonMessageInfo { Sender = new Player { ActorNumber = sender } } }).ToArray() : parameters;
+                    object[] args = withInfo ? parameters.Concat(new object[] { new PhotonMessageInfo() }).ToArray() : parameters;
                     method.Invoke(behaviour, args);
                     return;
                 }
@@ -237,7 +234,7 @@ namespace Photon.Pun
 
             if (receivers == ReceiverGroup.All || (receivers == ReceiverGroup.MasterClient && IsMasterClient))
             {
-                NetworkingClient.Raise(new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalActor });
+                NetworkingClient.Raise(new EventData { Code = eventCode, CustomData = eventContent });
             }
 
             return true;
@@ -361,14 +358,13 @@ namespace Photon.Pun
 
         private static void Handle(object[] m)
         {
-            int sender = (int)m[0];
             switch ((byte)m[1])
             {
                 case KindEvent:
-                    NetworkingClient.Raise(new EventData { Code = (byte)m[2], CustomData = m[3], Sender = sender });
+                    NetworkingClient.Raise(new EventData { Code = (byte)m[2], CustomData = m[3] });
                     break;
                 case KindRpc:
-                    FindView((int)m[2])?.Invoke((string)m[3], (object[])m[4], sender);
+                    FindView((int)m[2])?.Invoke((string)m[3], (object[])m[4]);
                     break;
                 case KindInstantiate:
                     Create((string)m[2], (int)m[3], (int)m[4], (Vector3)m[5], (Quaternion)m[6]);
