@@ -121,7 +121,6 @@ public sealed class PlayerAvatar : MonoBehaviour
 public sealed class PlayerHealth : MonoBehaviour
 {
     public int health = 100;
-    public int maxHealth = 100;
 
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByOther = false)
     {
@@ -222,7 +221,4 @@ public sealed class PhysGrabObject : MonoBehaviour
 public sealed class PhysGrabObjectImpactDetector : MonoBehaviour
 {
     private bool isNotValuable;
-
-    /// <summary>Whether impacts on this object count against a valuable's worth.</summary>
-    public bool CountsAsValuable => !isNotValuable;
 }
