@@ -47,7 +47,7 @@ public sealed class AlranixBowserPlugin : BaseUnityPlugin
 
     internal static bool IsBowserLevel(Level level)
     {
-        return level != null && BowserLevel != null && level == BowserLevel;
+        return level != null && level == BowserLevel;
     }
 
     internal static void RaiseBossState(object[] data)

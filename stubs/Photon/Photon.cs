@@ -39,9 +39,7 @@ namespace Photon.Realtime
 {
     public enum ReceiverGroup : byte
     {
-        Others = 0,
-        All = 1,
-        MasterClient = 2
+        Others = 0
     }
 
     public sealed class RaiseEventOptions
@@ -67,8 +65,6 @@ namespace Photon.Pun
     public enum RpcTarget
     {
         All,
-        Others,
-        MasterClient,
         AllBuffered
     }
 
@@ -91,19 +87,15 @@ namespace Photon.Pun
         public bool IsMine => !PhotonNetwork.InRoom || (OwnerActorNr == 0 ? PhotonNetwork.IsMasterClient : OwnerActorNr == PhotonNetwork.LocalActor);
 
         /// <summary>Runs the named method on this object's behaviours here and, in a room, on every
-        /// other client's view with the same id, as the target says.</summary>
+        /// other client's view with the same id; buffered, it also reaches later joiners.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            bool local = target != RpcTarget.Others && (target != RpcTarget.MasterClient || !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient);
-            if (PhotonNetwork.InRoom && !(target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient))
+            if (PhotonNetwork.InRoom)
             {
-                PhotonNetwork.Send(new object[] { PhotonNetwork.KindRpc, ViewID, methodName, parameters }, target == RpcTarget.MasterClient, target == RpcTarget.AllBuffered);
+                PhotonNetwork.Send(new object[] { PhotonNetwork.KindRpc, ViewID, methodName, parameters }, target == RpcTarget.AllBuffered);
             }
 
-            if (local)
-            {
-                Invoke(methodName, parameters);
-            }
+            Invoke(methodName, parameters);
         }
 
         internal void Invoke(string methodName, object[] parameters)
@@ -136,7 +128,7 @@ namespace Photon.Pun
         internal const byte KindEvent = 1, KindRpc = 2, KindInstantiate = 3, KindSync = 4, KindWelcome = 5, KindPlayers = 6;
 
         private static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
-        private static readonly ConcurrentQueue<(Connection From, object[] Message, bool ToMaster, bool Buffered)> Inbox = new ConcurrentQueue<(Connection, object[], bool, bool)>();
+        private static readonly ConcurrentQueue<(Connection From, object[] Message, bool Buffered)> Inbox = new ConcurrentQueue<(Connection, object[], bool)>();
         private static readonly List<Connection> Clients = new List<Connection>();
         private static readonly List<object[]> Buffered = new List<object[]>();
         private static Connection _server;
@@ -202,7 +194,7 @@ namespace Photon.Pun
             int viewId = LocalActor * 100000 + _nextViewId++;
             if (InRoom)
             {
-                Send(new object[] { KindInstantiate, prefabName, viewId, owner, position, rotation }, false, false);
+                Send(new object[] { KindInstantiate, prefabName, viewId, owner, position, rotation }, false);
             }
 
             return Create(prefabName, viewId, owner, position, rotation);
@@ -219,25 +211,15 @@ namespace Photon.Pun
             return instance;
         }
 
+        /// <summary>To the other clients; nothing is sent outside a room.</summary>
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
-            if (!InRoom)
+            if (InRoom)
             {
-                return false;
+                Send(new object[] { KindEvent, eventCode, eventContent }, false);
             }
 
-            ReceiverGroup receivers = raiseEventOptions?.Receivers ?? ReceiverGroup.Others;
-            if (!(receivers == ReceiverGroup.MasterClient && IsMasterClient))
-            {
-                Send(new object[] { KindEvent, eventCode, eventContent }, receivers == ReceiverGroup.MasterClient, false);
-            }
-
-            if (receivers == ReceiverGroup.All || (receivers == ReceiverGroup.MasterClient && IsMasterClient))
-            {
-                NetworkingClient.Raise(new EventData { Code = eventCode, CustomData = eventContent });
-            }
-
-            return true;
+            return InRoom;
         }
 
         /// <summary>Drops the buffered RPCs, as the master does when it loads a new level.</summary>
@@ -249,12 +231,12 @@ namespace Photon.Pun
             }
         }
 
-        internal static void Send(object[] message, bool toMaster, bool buffered)
+        internal static void Send(object[] message, bool buffered)
         {
             object[] framed = new object[] { LocalActor }.Concat(message).ToArray();
             if (_server != null)
             {
-                _server.Write(framed, toMaster, buffered);
+                _server.Write(framed, buffered);
                 return;
             }
 
@@ -266,10 +248,7 @@ namespace Photon.Pun
                 }
             }
 
-            if (!toMaster)
-            {
-                Relay(framed, null);
-            }
+            Relay(framed, null);
         }
 
         private static void Relay(object[] framed, Connection except)
@@ -278,7 +257,7 @@ namespace Photon.Pun
             {
                 foreach (Connection client in Clients.Where(c => c != except))
                 {
-                    client.Write(framed, false, false);
+                    client.Write(framed, false);
                 }
             }
         }
@@ -288,7 +267,7 @@ namespace Photon.Pun
             while (true)
             {
                 TcpClient tcp = _listener.AcceptTcpClient();
-                Inbox.Enqueue((new Connection(tcp, 0), null, false, false));
+                Inbox.Enqueue((new Connection(tcp, 0), null, false));
             }
         }
 
@@ -305,7 +284,7 @@ namespace Photon.Pun
         /// <summary>Handles what arrived since the last frame, in order.</summary>
         internal static void Dispatch()
         {
-            while (Inbox.TryDequeue(out (Connection From, object[] Message, bool ToMaster, bool Buffered) item))
+            while (Inbox.TryDequeue(out (Connection From, object[] Message, bool Buffered) item))
             {
                 if (item.Message == null)
                 {
@@ -324,10 +303,7 @@ namespace Photon.Pun
                         }
                     }
 
-                    if (!item.ToMaster)
-                    {
-                        Relay(m, item.From);
-                    }
+                    Relay(m, item.From);
                 }
 
                 Handle(m);
@@ -338,13 +314,13 @@ namespace Photon.Pun
         {
             client.Actor = _actors.Max() + 1;
             _actors = _actors.Concat(new[] { client.Actor }).ToArray();
-            client.Write(new object[] { 1, KindWelcome, client.Actor, _actors }, false, false);
+            client.Write(new object[] { 1, KindWelcome, client.Actor, _actors }, false);
             Relay(new object[] { 1, KindPlayers, _actors }, client);
             lock (Buffered)
             {
                 foreach (object[] message in Buffered)
                 {
-                    client.Write(message, false, false);
+                    client.Write(message, false);
                 }
             }
 
@@ -394,7 +370,7 @@ namespace Photon.Pun
                 if (view.Instantiated && view.IsMine && view.transform.position != view.SentPosition)
                 {
                     view.SentPosition = view.transform.position;
-                    Send(new object[] { KindSync, view.ViewID, view.transform.position, view.transform.rotation }, false, false);
+                    Send(new object[] { KindSync, view.ViewID, view.transform.position, view.transform.rotation }, false);
                 }
             }
         }
@@ -418,7 +394,7 @@ namespace Photon.Pun
             private bool _closed;
 
             /// <summary>A player that has left gets nothing more.</summary>
-            internal void Write(object[] message, bool toMaster, bool buffered)
+            internal void Write(object[] message, bool buffered)
             {
                 lock (_writer)
                 {
@@ -426,7 +402,6 @@ namespace Photon.Pun
                     {
                         if (!_closed)
                         {
-                            _writer.Write(toMaster);
                             _writer.Write(buffered);
                             Wire.Write(_writer, message);
                             _writer.Flush();
@@ -442,7 +417,6 @@ namespace Photon.Pun
             internal object[] Read()
             {
                 _reader.ReadBoolean();
-                _reader.ReadBoolean();
                 return (object[])Wire.Read(_reader);
             }
 
@@ -454,9 +428,8 @@ namespace Photon.Pun
                     {
                         while (true)
                         {
-                            bool toMaster = _reader.ReadBoolean();
                             bool buffered = _reader.ReadBoolean();
-                            Inbox.Enqueue((this, (object[])Wire.Read(_reader), toMaster, buffered));
+                            Inbox.Enqueue((this, (object[])Wire.Read(_reader), buffered));
                         }
                     }
                     catch (IOException)

@@ -119,8 +119,6 @@ namespace UnityEngine
         internal bool IsAsset;
         private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, false) { }
 
         internal GameObject(string name, bool asset)
