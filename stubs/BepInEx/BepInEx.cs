@@ -1,6 +1,6 @@
 // Stand-in for BepInEx, the plug-in loader: BaseUnityPlugin with Config, Logger and Info; a
 // ConfigFile that reads and writes a real .cfg file ([Section], "Key = Value", "#" comments); a
-// ManualLogSource that prints "[Level  :Source] message". Added for the host's part:
+// ManualLogSource that prints "Level Source: message". Added for the host's part:
 // PluginLoader.Load(dll) loads the plug-in as the loader does: a kept GameObject with the
 // plug-in's type added to it, its config file in Paths.ConfigPath.
 using System;
@@ -22,25 +22,22 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID)
+        {
+        }
     }
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -55,7 +52,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
         }
@@ -96,7 +93,7 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
 
-        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Log(string level, object data) => Console.WriteLine($"{level} {SourceName}: {data}");
     }
 }
 
@@ -116,15 +113,13 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, object defaultValue, string description)
+        protected ConfigEntryBase(ConfigDefinition definition, object defaultValue, string description)
         {
-            ConfigFile = file;
             Definition = definition;
             DefaultValue = defaultValue;
             Description = description;
         }
 
-        public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public object DefaultValue { get; }
         public string Description { get; }
@@ -149,22 +144,13 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, string description)
-            : base(file, definition, defaultValue, description)
+        internal ConfigEntry(ConfigDefinition definition, T defaultValue, string description)
+            : base(definition, defaultValue, description)
         {
             _value = defaultValue;
         }
 
-        /// <summary>Setting it saves the file.</summary>
-        public T Value
-        {
-            get => _value;
-            set
-            {
-                _value = value;
-                ConfigFile.Save();
-            }
-        }
+        public T Value => _value;
 
         public override object BoxedValue
         {
@@ -193,7 +179,7 @@ namespace BepInEx.Configuration
         /// <summary>The entry under section and key, with the file's value when it has one.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, description);
+            var entry = new ConfigEntry<T>(new ConfigDefinition(section, key), defaultValue, description);
             _entries.Add(entry);
             if (_fileValues.TryGetValue((section, key), out string text))
             {
@@ -231,9 +217,7 @@ namespace BepInEx.Configuration
                     writer.WriteLine();
                     foreach (ConfigEntryBase entry in section)
                     {
-                        writer.WriteLine($"## {entry.Description}");
-                        writer.WriteLine($"# Setting type: {entry.DefaultValue.GetType().Name}");
-                        writer.WriteLine($"# Default value: {ConfigEntryBase.Format(entry.DefaultValue)}");
+                        writer.WriteLine($"# {entry.Description}");
                         writer.WriteLine($"{entry.Definition.Key} = {ConfigEntryBase.Format(entry.BoxedValue)}");
                         writer.WriteLine();
                     }

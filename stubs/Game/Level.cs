@@ -59,9 +59,10 @@ public sealed class Module : MonoBehaviour
     private bool StartRoom;
     private int GridX;
     private int GridY;
-    private bool ChecklistDone;
 
-    private void SetAllChecklist() => ChecklistDone = true;
+    private void SetAllChecklist()
+    {
+    }
 }
 
 public sealed class StartRoom : MonoBehaviour

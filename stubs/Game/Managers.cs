@@ -182,7 +182,6 @@ public sealed class LevelGenerator : MonoBehaviour
 
     public enum LevelState
     {
-        Start,
         WaitingForPlayers,
         PathCreated,
         ModuleGeneration,
@@ -358,15 +357,8 @@ public sealed class GameDirector : MonoBehaviour
 
 public sealed class CameraShake : MonoBehaviour
 {
-    /// <summary>The strongest shake asked for, as felt at the main camera.</summary>
-    public float Strength { get; private set; }
-
     public void ShakeDistance(float strength, float distanceMin, float distanceMax, Vector3 position, float time)
     {
-        Camera camera = Camera.main;
-        float distance = camera != null ? Vector3.Distance(camera.transform.position, position) : 0f;
-        float falloff = 1f - Mathf.Clamp01((distance - distanceMin) / (distanceMax - distanceMin));
-        Strength = Mathf.Max(Strength, strength * falloff);
     }
 }
 
@@ -410,34 +402,33 @@ public sealed class PostProcessing : MonoBehaviour
 {
     public static PostProcessing Instance;
 
-    /// <summary>The level whose look was set up last.</summary>
-    public Level SetupLevel { get; private set; }
-
     private void Awake() => Instance = this;
 
-    public void Setup() => SetupLevel = LevelGenerator.Instance.Level;
+    public void Setup()
+    {
+    }
 }
 
 public sealed class LevelMusic : MonoBehaviour
 {
     public static LevelMusic instance;
 
-    public bool SetupDone { get; private set; }
-
     private void Awake() => instance = this;
 
-    public void Setup() => SetupDone = true;
+    public void Setup()
+    {
+    }
 }
 
 public sealed class ConstantMusic : MonoBehaviour
 {
     public static ConstantMusic instance;
 
-    public bool SetupDone { get; private set; }
-
     private void Awake() => instance = this;
 
-    public void Setup() => SetupDone = true;
+    public void Setup()
+    {
+    }
 }
 
 public sealed class ValuableDirector : MonoBehaviour
@@ -465,12 +456,11 @@ public sealed class CurrencyUI : MonoBehaviour
 {
     public static CurrencyUI instance;
 
-    /// <summary>The currency shown, as last fetched.</summary>
-    public int Shown { get; private set; }
-
     private void Awake() => instance = this;
 
-    public void FetchCurrency() => Shown = SemiFunc.StatGetRunCurrency();
+    public void FetchCurrency()
+    {
+    }
 }
 
 public sealed class AudioManager : MonoBehaviour

@@ -26,12 +26,11 @@ namespace ExitGames.Client.Photon
         public object CustomData { get; internal set; }
     }
 
+    /// <summary>Every message crosses the local room's TCP stream, so both send the same way.</summary>
     public struct SendOptions
     {
-        public bool Reliability;
-
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public static readonly SendOptions SendReliable = new SendOptions();
+        public static readonly SendOptions SendUnreliable = new SendOptions();
     }
 }
 
@@ -39,7 +38,7 @@ namespace Photon.Realtime
 {
     public enum ReceiverGroup : byte
     {
-        Others = 0
+        Others
     }
 
     public sealed class RaiseEventOptions
@@ -49,7 +48,6 @@ namespace Photon.Realtime
 
     public sealed class Player
     {
-        public int ActorNumber { get; internal set; }
     }
 
     public sealed class LoadBalancingClient
@@ -139,7 +137,7 @@ namespace Photon.Pun
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
         public static bool InRoom { get; private set; }
         public static bool IsMasterClient => !InRoom || LocalActor == 1;
-        public static Player[] PlayerList => InRoom ? _actors.Select(a => new Player { ActorNumber = a }).ToArray() : new[] { new Player { ActorNumber = 1 } };
+        public static Player[] PlayerList => InRoom ? _actors.Select(a => new Player()).ToArray() : new[] { new Player() };
         internal static int LocalActor { get; private set; } = 1;
 
         /// <summary>Makes this process the master client of a room on 127.0.0.1:port.</summary>
@@ -275,7 +273,7 @@ namespace Photon.Pun
         {
             if (Object.FindObjectsOfType<PhotonHandler>().Length == 0)
             {
-                var go = new GameObject("PhotonMono");
+                var go = new GameObject("Photon Handler");
                 Object.DontDestroyOnLoad(go);
                 go.AddComponent<PhotonHandler>();
             }
@@ -367,7 +365,7 @@ namespace Photon.Pun
         {
             foreach (PhotonView view in Object.FindObjectsOfType<PhotonView>())
             {
-                if (view.Instantiated && view.IsMine && view.transform.position != view.SentPosition)
+                if (view.Instantiated && view.IsMine && !view.transform.position.Equals(view.SentPosition))
                 {
                     view.SentPosition = view.transform.position;
                     Send(new object[] { KindSync, view.ViewID, view.transform.position, view.transform.rotation }, false);

@@ -11,8 +11,7 @@ namespace UnityEngine
 {
     public enum AudioType
     {
-        UNKNOWN = 0,
-        OGGVORBIS = 14
+        OGGVORBIS
     }
 
     public sealed class AudioClip : Object
@@ -25,11 +24,11 @@ namespace UnityEngine
 
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
+        public float pitch { get; set; }
         public bool loop { get; set; }
-        public bool playOnAwake { get; set; } = true;
+        public bool playOnAwake { get; set; }
         public float spatialBlend { get; set; }
-        public int priority { get; set; } = 128;
+        public int priority { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         /// <summary>Every one-shot played, with its volume, in order.</summary>
@@ -74,11 +73,11 @@ namespace UnityEngine.Networking
 
             if (!File.Exists(path))
             {
-                error = "Cannot connect to destination host";
+                error = "no such file: " + path;
             }
             else if (!IsOggVorbis(File.ReadAllBytes(path)))
             {
-                error = "Error: Cannot create FMOD::Sound instance for clip \"\" (FMOD error: Unsupported file or audio format. )";
+                error = "not an Ogg Vorbis file: " + path;
             }
             else
             {

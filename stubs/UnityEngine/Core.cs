@@ -11,17 +11,14 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideAndDontSave = 61
+        HideAndDontSave
     }
 
     public enum Space
     {
-        World,
-        Self
+        World
     }
 
     public class Object
@@ -73,8 +70,6 @@ namespace UnityEngine
             }
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component).gameObject;
@@ -116,7 +111,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> Components = new List<Component>();
         internal bool KeptOnLoad;
-        internal bool IsAsset;
         private bool _active = true;
 
         public GameObject(string name) : this(name, false) { }
@@ -124,7 +118,6 @@ namespace UnityEngine
         internal GameObject(string name, bool asset)
         {
             this.name = name;
-            IsAsset = asset;
             Components.Add(new Transform { GameObjectOwner = this });
             if (!asset)
             {
@@ -133,9 +126,8 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
+        public string tag { get; set; }
         public bool activeSelf => _active;
 
         public bool activeInHierarchy
@@ -246,7 +238,7 @@ namespace UnityEngine
         {
             var go = new GameObject(type.ToString());
             var renderer = go.AddComponent<MeshRenderer>();
-            Vector3 size = type == PrimitiveType.Cylinder || type == PrimitiveType.Capsule ? new Vector3(1f, 2f, 1f) : Vector3.one;
+            Vector3 size = type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
             renderer.localBounds = new Bounds(Vector3.zero, size);
             renderer.sharedMaterial = new Material(Shader.Find("Standard"));
             switch (type)
@@ -377,7 +369,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => GameObjectOwner.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GameObjectOwner.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => GameObjectOwner.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Transform : Component
@@ -475,11 +466,8 @@ namespace UnityEngine
             return current;
         }
 
-        public void Rotate(float x, float y, float z, Space relativeTo)
-        {
-            Quaternion delta = Quaternion.Euler(x, y, z);
-            rotation = relativeTo == Space.World ? delta * rotation : rotation * delta;
-        }
+        /// <summary>Turns the object about the world's axes.</summary>
+        public void Rotate(float x, float y, float z, Space relativeTo) => rotation = Quaternion.Euler(x, y, z) * rotation;
 
         internal void CopyFrom(Transform other, bool takePlace = true)
         {
@@ -795,12 +783,11 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public int handle { get; internal set; }
-        public string name { get; internal set; }
     }
 
     public static class SceneManager
     {
-        private static Scene _active = new Scene { handle = 1, name = "Main" };
+        private static Scene _active = new Scene { handle = 1 };
 
         /// <summary>Raised after a load, once the old scene's objects are gone.</summary>
         public static event Action<Scene> sceneLoaded;
@@ -819,7 +806,7 @@ namespace UnityEngine.SceneManagement
                 }
             }
 
-            _active = new Scene { handle = _active.handle + 1, name = sceneName };
+            _active = new Scene { handle = _active.handle + 1 };
             sceneLoaded?.Invoke(_active);
         }
     }

@@ -35,7 +35,7 @@ namespace UnityEngine
             get
             {
                 float m = magnitude;
-                return m > 1e-5f ? this / m : zero;
+                return m > 0f ? this / m : zero;
             }
         }
 
@@ -52,30 +52,13 @@ namespace UnityEngine
             return a + (b - a) * t;
         }
 
-        /// <summary>Unsigned angle in degrees between two directions.</summary>
-        public static float Angle(Vector3 from, Vector3 to)
-        {
-            float denominator = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-            if (denominator < 1e-15f)
-            {
-                return 0f;
-            }
-
-            float dot = Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f);
-            return (float)Math.Acos(dot) * Mathf.Rad2Deg;
-        }
+        /// <summary>Angle in degrees between two directions, 0 to 180.</summary>
+        public static float Angle(Vector3 from, Vector3 to) => (float)Math.Acos(Mathf.Clamp(Dot(from.normalized, to.normalized), -1f, 1f)) * Mathf.Rad2Deg;
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public override bool Equals(object obj) => obj is Vector3 v && v == this;
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Quaternion
@@ -99,12 +82,10 @@ namespace UnityEngine
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             forward = forward.normalized;
-            if (forward.sqrMagnitude < 1e-10f)
+            if (forward.sqrMagnitude == 0f)
             {
                 return identity;
             }
@@ -143,11 +124,6 @@ namespace UnityEngine
         public static Color white => new Color(1f, 1f, 1f, 1f);
 
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static bool operator ==(Color a, Color b) => Math.Abs(a.r - b.r) < 1e-5f && Math.Abs(a.g - b.g) < 1e-5f && Math.Abs(a.b - b.b) < 1e-5f && Math.Abs(a.a - b.a) < 1e-5f;
-        public static bool operator !=(Color a, Color b) => !(a == b);
-        public override bool Equals(object obj) => obj is Color c && c == this;
-        public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2);
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public struct Bounds
@@ -161,29 +137,27 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
+        /// <summary>Grows the box to take in the point.</summary>
         public void Encapsulate(Vector3 point)
         {
-            SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+            Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
+            center = (lo + hi) * 0.5f;
+            size = hi - lo;
         }
 
+        /// <summary>Grows the box to take in the other box.</summary>
         public void Encapsulate(Bounds bounds)
         {
             Encapsulate(bounds.min);
             Encapsulate(bounds.max);
         }
-
-        private void SetMinMax(Vector3 lo, Vector3 hi)
-        {
-            size = hi - lo;
-            center = lo + size * 0.5f;
-        }
     }
 
     public struct Rect
     {
-        public float x, y, width, height;
-
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(float x, float y, float width, float height)
+        {
+        }
     }
 
     public static class Mathf
@@ -210,31 +184,21 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
 
+        /// <summary>The shorter turn from one angle to the other, in degrees from -180 to 180.</summary>
         public static float DeltaAngle(float current, float target)
         {
-            float delta = Repeat(target - current, 360f);
-            return delta > 180f ? delta - 360f : delta;
+            float delta = (target - current) % 360f;
+            return delta > 180f ? delta - 360f : delta < -180f ? delta + 360f : delta;
         }
 
         public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
 
-        public static float MoveTowards(float current, float target, float maxDelta)
-        {
-            return Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
-        }
+        /// <summary>A step of at most maxDelta towards the target.</summary>
+        public static float MoveTowards(float current, float target, float maxDelta) => current + Clamp(target - current, -maxDelta, maxDelta);
 
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float delta = DeltaAngle(current, target);
-            if (-maxDelta < delta && delta < maxDelta)
-            {
-                return target;
-            }
-
-            return MoveTowards(current, current + delta, maxDelta);
-        }
+        /// <summary>A turn of at most maxDelta degrees towards the target, the shorter way.</summary>
+        public static float MoveTowardsAngle(float current, float target, float maxDelta) => current + Clamp(DeltaAngle(current, target), -maxDelta, maxDelta);
 
         /// <summary>Two-dimensional gradient noise in 0..1, smooth in both coordinates.</summary>
         public static float PerlinNoise(float x, float y)

@@ -9,16 +9,13 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
-        UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     public struct LayerMask
     {
         public int value;
 
-        public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         public static int NameToLayer(string layerName)
@@ -26,7 +23,7 @@ namespace UnityEngine
             switch (layerName)
             {
                 case "Default": return 0;
-                case "Other": return 17;
+                case "Other": return 1;
                 default: return -1;
             }
         }

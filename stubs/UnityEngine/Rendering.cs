@@ -2,7 +2,6 @@
 // particles, lights, cameras, the animator, UI images and text, and the navmesh surface. They hold
 // what is set; nothing is drawn. Renderer.bounds is real: the local mesh box through the world
 // transform. Animator.CrossFadeInFixedTime records the state it was asked for (CurrentState).
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -11,47 +10,39 @@ namespace UnityEngine
     public enum PrimitiveType
     {
         Sphere,
-        Capsule,
         Cylinder,
         Cube
     }
 
     public enum TextureFormat
     {
-        RGBA32 = 4
+        RGBA32
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
         Clamp
     }
 
     public enum FogMode
     {
-        Linear = 1,
-        Exponential,
-        ExponentialSquared
+        Linear
     }
 
     public enum CameraClearFlags
     {
-        Skybox = 1,
-        SolidColor = 2
+        SolidColor
     }
 
     public enum LightType
     {
-        Spot,
         Directional,
         Point
     }
 
-    [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0,
-        RealtimeEmissive = 1
+        RealtimeEmissive
     }
 
     public sealed class Shader : Object
@@ -126,7 +117,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-        private readonly HashSet<string> _keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -147,7 +137,6 @@ namespace UnityEngine
                 _values[pair.Key] = pair.Value;
             }
 
-            _keywords.UnionWith(source._keywords);
             globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
@@ -161,7 +150,10 @@ namespace UnityEngine
         }
 
         public bool HasProperty(string property) => shader != null && shader.Properties.Contains(property);
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
+        public void EnableKeyword(string keyword)
+        {
+        }
+
         public void SetColor(string property, Color value) => _values[property] = value;
         public Color GetColor(string property) => _values.TryGetValue(property, out object v) ? (Color)v : new Color(0f, 0f, 0f, 0f);
         public void SetFloat(string property, float value) => _values[property] = value;
@@ -173,8 +165,6 @@ namespace UnityEngine
     {
         private Material[] _shared = new Material[0];
         [NonCopied] private Material[] _instances;
-
-        public bool enabled { get; set; } = true;
 
         /// <summary>The mesh's box in the object's own space.</summary>
         public Bounds localBounds { get; set; }
@@ -257,53 +247,40 @@ namespace UnityEngine
 
     public sealed class AnimationCurve
     {
-        public float StartTime, StartValue, EndTime, EndValue;
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve { StartTime = timeStart, StartValue = valueStart, EndTime = timeEnd, EndValue = valueEnd };
-        }
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve();
     }
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-
-        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+        public GradientColorKey(Color color, float time)
+        {
+        }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
-
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time)
+        {
+        }
     }
 
     public sealed class Gradient
     {
-        public GradientColorKey[] colorKeys { get; private set; } = new GradientColorKey[0];
-        public GradientAlphaKey[] alphaKeys { get; private set; } = new GradientAlphaKey[0];
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
         }
     }
 
     public enum ParticleSystemSimulationSpace
     {
-        Local,
         World
     }
 
     public enum ParticleSystemShapeType
     {
-        Sphere = 0,
-        Cone = 4,
-        Circle = 10
+        Sphere,
+        Cone,
+        Circle
     }
 
     public enum ParticleSystemStopBehavior
@@ -331,52 +308,58 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            public float constantMin, constantMax;
-            public AnimationCurve curve;
+            public MinMaxCurve(float constant)
+            {
+            }
 
-            public MinMaxCurve(float constant) : this(constant, constant) { }
-            public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curve = null; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = multiplier; this.curve = curve; }
+            public MinMaxCurve(float min, float max)
+            {
+            }
+
+            public MinMaxCurve(float multiplier, AnimationCurve curve)
+            {
+            }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MinMaxGradient
         {
-            public Color colorMin, colorMax;
-            public Gradient gradient;
+            public MinMaxGradient(Color min, Color max)
+            {
+            }
 
-            public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = max; gradient = null; }
-            public MinMaxGradient(Gradient gradient) { colorMin = colorMax = Color.white; this.gradient = gradient; }
+            public MinMaxGradient(Gradient gradient)
+            {
+            }
         }
 
         public struct Burst
         {
-            public float time;
-            public short count;
-
-            public Burst(float time, short count) { this.time = time; this.count = count; }
+            public Burst(float time, short count)
+            {
+            }
         }
 
         public sealed class MainModule
         {
-            public bool loop { get; set; } = true;
-            public bool playOnAwake { get; set; } = true;
-            public float duration { get; set; } = 5f;
+            public bool loop { get; set; }
+            public bool playOnAwake { get; set; }
+            public float duration { get; set; }
             public MinMaxCurve startLifetime { get; set; }
             public MinMaxCurve startSpeed { get; set; }
             public MinMaxCurve startSize { get; set; }
             public MinMaxGradient startColor { get; set; }
-            public int maxParticles { get; set; } = 1000;
+            public int maxParticles { get; set; }
             public ParticleSystemSimulationSpace simulationSpace { get; set; }
         }
 
         public sealed class EmissionModule
         {
             public MinMaxCurve rateOverTime { get; set; }
-            public Burst[] Bursts { get; private set; } = new Burst[0];
-
-            public void SetBursts(Burst[] bursts) => Bursts = bursts;
+            public void SetBursts(Burst[] bursts)
+            {
+            }
         }
 
         public sealed class ShapeModule
@@ -410,17 +393,17 @@ namespace UnityEngine
 
     public sealed class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
+        public LightType type { get; set; }
+        public Color color { get; set; }
+        public float intensity { get; set; }
+        public float range { get; set; }
     }
 
     public sealed class Camera : Behaviour
     {
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public CameraClearFlags clearFlags { get; set; }
         public Color backgroundColor { get; set; }
-        public float farClipPlane { get; set; } = 1000f;
+        public float farClipPlane { get; set; }
 
         /// <summary>The first active camera tagged MainCamera.</summary>
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.gameObject.tag == "MainCamera");
@@ -429,17 +412,17 @@ namespace UnityEngine
     public static class RenderSettings
     {
         public static bool fog { get; set; }
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+        public static FogMode fogMode { get; set; }
         public static Color fogColor { get; set; }
         public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
+        public static float fogEndDistance { get; set; }
         public static Color ambientLight { get; set; }
         public static Rendering.AmbientMode ambientMode { get; set; }
     }
 
     public sealed class Animator : Behaviour
     {
-        public float speed { get; set; } = 1f;
+        public float speed { get; set; }
 
         /// <summary>The state the last cross-fade asked for.</summary>
         public string CurrentState { get; private set; } = "";
@@ -461,9 +444,8 @@ namespace UnityEngine.Rendering
 {
     public enum AmbientMode
     {
-        Skybox = 0,
-        Trilight = 1,
-        Flat = 3
+        Trilight,
+        Flat
     }
 }
 
@@ -472,9 +454,9 @@ namespace UnityEngine.UI
     public sealed class Image : Behaviour
     {
         public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
+        public Color color { get; set; }
         public bool preserveAspect { get; set; }
-        public bool raycastTarget { get; set; } = true;
+        public bool raycastTarget { get; set; }
     }
 }
 
@@ -485,7 +467,7 @@ namespace TMPro
     public sealed class TextMeshProUGUI : Behaviour
     {
         public string text { get; set; } = "";
-        public Color color { get; set; } = Color.white;
+        public Color color { get; set; }
     }
 }
 
@@ -493,7 +475,6 @@ namespace UnityEngine.AI
 {
     public enum NavMeshCollectGeometry
     {
-        RenderMeshes,
         PhysicsColliders
     }
 }
@@ -504,9 +485,7 @@ namespace Unity.AI.Navigation
 
     public enum CollectObjects
     {
-        All = 0,
-        Volume = 1,
-        Children = 2
+        All
     }
 
     public sealed class NavMeshSurface : Behaviour
@@ -516,9 +495,8 @@ namespace Unity.AI.Navigation
         public LayerMask layerMask { get; set; }
         public int defaultArea { get; set; }
 
-        /// <summary>Set once BuildNavMesh has run.</summary>
-        public bool Built { get; private set; }
-
-        public void BuildNavMesh() => Built = true;
+        public void BuildNavMesh()
+        {
+        }
     }
 }
