@@ -357,6 +357,7 @@ namespace UnityEngine
         public sealed class EmissionModule
         {
             public MinMaxCurve rateOverTime { get; set; }
+
             public void SetBursts(Burst[] bursts)
             {
             }
