@@ -27,7 +27,7 @@ namespace Alranix.REPO.Bowser
         private static bool _sfxRouted;
         private static bool _actionRouted;
         private static bool _loopRouted;
-        private static bool _musicRouted;
+        private static AudioSource _routedMusicSource;
 
         /// <summary>
         /// Null until a file named bowser_music.ogg, in any case, has loaded.
@@ -303,11 +303,11 @@ namespace Alranix.REPO.Bowser
 
             source.volume = AlranixBowserPlugin.Settings != null ? AlranixBowserPlugin.Settings.MusicVolume.Value : 0.25f;
 
-            if (_musicRouted || AudioManager.instance == null || AudioManager.instance.MusicMasterGroup == null)
+            if (_routedMusicSource == source || AudioManager.instance == null || AudioManager.instance.MusicMasterGroup == null)
                 return;
 
             source.outputAudioMixerGroup = AudioManager.instance.MusicMasterGroup;
-            _musicRouted = true;
+            _routedMusicSource = source;
         }
     }
 }

@@ -450,9 +450,9 @@ internal sealed class BowserBoss
         // exactly on the center at 1.35 s.
         _pos = Vector3.Lerp(_arena.Center + Vector3.up * 20f, _arena.Center, fall * fall);
 
-        // _sub makes the landing shockwave and JumpEnd fire once. A tick must fall within the 0.05
-        // s span after 1.35 s for it to fire at all.
-        if (_timer >= 1.35f && _timer < 1.40f && _sub < 0.5f)
+        // _sub makes the landing shockwave and JumpEnd fire once, on the first tick at or after
+        // 1.35 s.
+        if (_timer >= 1.35f && _sub < 0.5f)
         {
             _sub = 1f;
             Action(3, _pos.x, _pos.y, _pos.z, 6.0f, 9.0f);

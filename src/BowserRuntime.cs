@@ -23,6 +23,7 @@ internal sealed class BowserRuntime : MonoBehaviour
     private AudioSource _musicSource;
     private Material _missileMat;
     private Material _bombMat;
+    private Material _burstMat;
     private bool _active;
     private bool _won;
     private float _exitTimer;
@@ -856,8 +857,14 @@ internal sealed class BowserRuntime : MonoBehaviour
         shape.radius = 0.4f * scale;
 
         ParticleSystemRenderer renderer = go.GetComponent<ParticleSystemRenderer>();
-        Shader shader = Shader.Find("Particles/Standard Unlit");
-        renderer.sharedMaterial = new Material(shader != null ? shader : Shader.Find("Standard"));
+        // One material serves every burst, so bursts leave no material behind.
+        if (_burstMat == null)
+        {
+            Shader shader = Shader.Find("Particles/Standard Unlit");
+            _burstMat = new Material(shader != null ? shader : Shader.Find("Standard"));
+        }
+
+        renderer.sharedMaterial = _burstMat;
 
         GameObject flashObject = new GameObject("Flash");
         flashObject.transform.SetParent(go.transform, false);
