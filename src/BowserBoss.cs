@@ -1,18 +1,5 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
-using ExitGames.Client.Photon;
-using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using REPOLib;
-using REPOLib.Modules;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.Networking;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace Alranix.REPO.Bowser;

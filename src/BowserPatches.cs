@@ -1,6 +1,5 @@
 using System.Collections;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
