@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Alranix.REPO.Bowser;
 
@@ -219,7 +218,7 @@ internal sealed class BowserBoss
 
     private void IntroCue()
     {
-        SemiFunc.UIFocusText("BOWSER\nDodge his attacks, grab the glowing tail, throw him into the lava!", new Color(1f, 0.55f, 0.15f), UnityEngine.Color.white, 6.0f);
+        SemiFunc.UIFocusText("BOWSER\nDodge his attacks, grab the glowing tail, throw him into the lava!", new Color(1f, 0.55f, 0.15f), Color.white, 6.0f);
     }
 
     private void BuildFireAnchor()
@@ -236,7 +235,7 @@ internal sealed class BowserBoss
         main.startLifetime = new ParticleSystem.MinMaxCurve(0.5f, 0.85f);
         main.startSpeed = new ParticleSystem.MinMaxCurve(13f, 17f);
         main.startSize = new ParticleSystem.MinMaxCurve(0.5f, 1.5f);
-        main.startColor = new ParticleSystem.MinMaxGradient(new UnityEngine.Color(1f, 0.75f, 0.15f, 0.95f), new UnityEngine.Color(1f, 0.3f, 0.04f, 0.9f));
+        main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.75f, 0.15f, 0.95f), new Color(1f, 0.3f, 0.04f, 0.9f));
         main.maxParticles = 700;
         // Particles are simulated in world space, so the stream trails behind as the head turns
         // instead of rotating rigidly with it.
@@ -254,7 +253,7 @@ internal sealed class BowserBoss
         cole.enabled = true;
         Gradient grad = new Gradient();
         grad.SetKeys(
-            new GradientColorKey[] { new GradientColorKey(new UnityEngine.Color(1f, 0.85f, 0.3f), 0f), new GradientColorKey(new UnityEngine.Color(1f, 0.35f, 0.05f), 0.45f), new GradientColorKey(new UnityEngine.Color(0.25f, 0.05f, 0.02f), 1f) },
+            new GradientColorKey[] { new GradientColorKey(new Color(1f, 0.85f, 0.3f), 0f), new GradientColorKey(new Color(1f, 0.35f, 0.05f), 0.45f), new GradientColorKey(new Color(0.25f, 0.05f, 0.02f), 1f) },
             new GradientAlphaKey[] { new GradientAlphaKey(0.95f, 0f), new GradientAlphaKey(0.75f, 0.6f), new GradientAlphaKey(0f, 1f) });
         cole.color = new ParticleSystem.MinMaxGradient(grad);
         ParticleSystemRenderer psr = anchor.GetComponent<ParticleSystemRenderer>();
@@ -290,7 +289,7 @@ internal sealed class BowserBoss
         main.startLifetime = 0.7f;
         main.startSpeed = new ParticleSystem.MinMaxCurve(0.4f, 1.3f);
         main.startSize = new ParticleSystem.MinMaxCurve(0.07f, 0.2f);
-        main.startColor = new ParticleSystem.MinMaxGradient(new UnityEngine.Color(1f, 0.9f, 0.35f, 1f), new UnityEngine.Color(1f, 0.7f, 0.1f, 1f));
+        main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.9f, 0.35f, 1f), new Color(1f, 0.7f, 0.1f, 1f));
         main.simulationSpace = ParticleSystemSimulationSpace.World;
         ParticleSystem.EmissionModule emission = ps.emission;
         emission.rateOverTime = 46f;
@@ -502,13 +501,13 @@ internal sealed class BowserBoss
         // Balls are then picked 3 / 5.6 ≈ 54% of the time, after the 55% walk roll has failed.
         float dist = FlatDistance(_pos, target.transform.position);
         // Closers and charges open positions, walking is the filler.
-        if (dist > 13f && UnityEngine.Random.value < 0.55f)
+        if (dist > 13f && Random.value < 0.55f)
         {
             BeginMove(target);
             return;
         }
 
-        float pick = UnityEngine.Random.value;
+        float pick = Random.value;
         float wFire = dist <= 13.5f ? 3f : 0f;
         float wBalls = 3f;
         float wPound = dist <= 15f ? 2.6f : 0f;
@@ -692,7 +691,7 @@ internal sealed class BowserBoss
         {
             _state = StateIdle;
             // Attack cooldown is random within its range and shortened by SpeedScale.
-            _attackCooldown = UnityEngine.Random.Range(1.4f, 2.4f) / SpeedScale;
+            _attackCooldown = Random.Range(1.4f, 2.4f) / SpeedScale;
             SetAnim(AnimWait, 1f);
         }
     }
@@ -702,7 +701,7 @@ internal sealed class BowserBoss
         PlayerAvatar target = RandomAlive(players);
         Vector3 origin = MouthPosition();
         Vector3 aim = target != null
-            ? target.transform.position + new Vector3(UnityEngine.Random.Range(-1.3f, 1.3f), 0f, UnityEngine.Random.Range(-1.3f, 1.3f))
+            ? target.transform.position + new Vector3(Random.Range(-1.3f, 1.3f), 0f, Random.Range(-1.3f, 1.3f))
             : ClampToArena(_pos + Forward() * 9f, 2f);
         // Flight time and gravity here must match how the fireball is simulated on receipt, or it
         // will not land on the aim point.
@@ -892,7 +891,7 @@ internal sealed class BowserBoss
         if (_timer >= 0.5f)
         {
             _state = StateIdle;
-            _attackCooldown = UnityEngine.Random.Range(0.8f, 1.6f) / SpeedScale;
+            _attackCooldown = Random.Range(0.8f, 1.6f) / SpeedScale;
             SetAnim(AnimWait, 1f);
         }
     }
@@ -1150,15 +1149,15 @@ internal sealed class BowserBoss
     {
         // 55% of bombs land near a random player within ±2.5 units; the rest land anywhere within
         // 85% of the platform radius.
-        PlayerAvatar target = UnityEngine.Random.value < 0.55f ? RandomAlive(players) : null;
+        PlayerAvatar target = Random.value < 0.55f ? RandomAlive(players) : null;
         Vector3 point;
         if (target != null)
         {
-            point = target.transform.position + new Vector3(UnityEngine.Random.Range(-2.5f, 2.5f), 0f, UnityEngine.Random.Range(-2.5f, 2.5f));
+            point = target.transform.position + new Vector3(Random.Range(-2.5f, 2.5f), 0f, Random.Range(-2.5f, 2.5f));
         }
         else
         {
-            Vector2 offset = UnityEngine.Random.insideUnitCircle * (_arena.PlatformRadius * 0.85f);
+            Vector2 offset = Random.insideUnitCircle * (_arena.PlatformRadius * 0.85f);
             point = _arena.Center + new Vector3(offset.x, 0f, offset.y);
         }
 
@@ -1534,7 +1533,7 @@ internal sealed class BowserBoss
 
         // Entries are not null-checked here. A null pick is handled by callers the same as having
         // no target.
-        return players[UnityEngine.Random.Range(0, players.Count)];
+        return players[Random.Range(0, players.Count)];
     }
 
     private static float FlatDistance(Vector3 a, Vector3 b)
