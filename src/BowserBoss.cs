@@ -246,16 +246,16 @@ internal sealed class BowserBoss
         shape.shapeType = ParticleSystemShapeType.Cone;
         shape.angle = 16f;
         shape.radius = 0.28f;
-        ParticleSystem.SizeOverLifetimeModule sol = _fireParticles.sizeOverLifetime;
-        sol.enabled = true;
-        sol.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.55f, 1f, 1.8f));
-        ParticleSystem.ColorOverLifetimeModule cole = _fireParticles.colorOverLifetime;
-        cole.enabled = true;
+        ParticleSystem.SizeOverLifetimeModule sizeOverLifetime = _fireParticles.sizeOverLifetime;
+        sizeOverLifetime.enabled = true;
+        sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.55f, 1f, 1.8f));
+        ParticleSystem.ColorOverLifetimeModule colorOverLifetime = _fireParticles.colorOverLifetime;
+        colorOverLifetime.enabled = true;
         Gradient grad = new Gradient();
         grad.SetKeys(
             new GradientColorKey[] { new GradientColorKey(new Color(1f, 0.85f, 0.3f), 0f), new GradientColorKey(new Color(1f, 0.35f, 0.05f), 0.45f), new GradientColorKey(new Color(0.25f, 0.05f, 0.02f), 1f) },
             new GradientAlphaKey[] { new GradientAlphaKey(0.95f, 0f), new GradientAlphaKey(0.75f, 0.6f), new GradientAlphaKey(0f, 1f) });
-        cole.color = new ParticleSystem.MinMaxGradient(grad);
+        colorOverLifetime.color = new ParticleSystem.MinMaxGradient(grad);
         ParticleSystemRenderer psr = anchor.GetComponent<ParticleSystemRenderer>();
         Shader shader = Shader.Find("Particles/Standard Unlit");
         psr.sharedMaterial = new Material(shader != null ? shader : Shader.Find("Standard"));

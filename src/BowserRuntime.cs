@@ -1186,9 +1186,9 @@ internal sealed class BowserRuntime : MonoBehaviour
                 continue;
             }
 
-            Vector3 pp = player.transform.position;
+            Vector3 playerPosition = player.transform.position;
             // Uses a cylinder test: within 1.9 horizontally and 2.6 vertically.
-            if (FlatDistance(pp, position) <= 1.9f && Mathf.Abs(pp.y - position.y) <= 2.6f)
+            if (FlatDistance(playerPosition, position) <= 1.9f && Mathf.Abs(playerPosition.y - position.y) <= 2.6f)
             {
                 // The integer Random.Range excludes the upper bound, so the reward is 55 to 70. It
                 // is sent as a float, which ToFloat reads back.
